@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -95,7 +96,7 @@ namespace LanbeVo
             Directory.CreateDirectory(appFolder);
             Directory.CreateDirectory(downloadFolder);
 
-            string urlLastVersion = @"https://updates.example/soft/last_galnenor.txt";
+            string urlLastVersion = ConfigurationManager.AppSettings["UpdateServerUrl"] + @"last_galnenor.txt";
 
             string versionText = "";
             using (WebClient wc = new WebClient())
@@ -112,7 +113,7 @@ namespace LanbeVo
 
             if (!File.Exists(appFile + @"\ICONA02.exe"))
             {
-                string urlAppFile = @"https://updates.example/soft/galnenor02_" + versionText + ".zip";
+                string urlAppFile = ConfigurationManager.AppSettings["UpdateServerUrl"] + @"galnenor02_" + versionText + ".zip";
                 string zipFile = downloadFolder + @"\icona02_" + versionText + ".zip";
 
                 using (WebClient Client = new WebClient())
