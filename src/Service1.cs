@@ -101,7 +101,7 @@ namespace LanbeVo
             string versionText = "";
             using (WebClient wc = new WebClient())
             {
-                versionText = wc.DownloadString(urlLastVersion).ToString();
+                versionText = wc.DownloadString(urlLastVersion).ToString().Trim();
             }
 
             if (versionText.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)

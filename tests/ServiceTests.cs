@@ -100,7 +100,7 @@ namespace LanbeVo.Tests
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true)) archive.CreateEntry("ICONA02.exe");
             var files = new Dictionary<string, byte[]> { ["/soft/last_galnenor.txt"] = Encoding.UTF8.GetBytes(version) };
-            if (withZip) files["/soft/galnenor02_" + version + ".zip"] = zip.ToArray();
+            if (withZip) files["/soft/galnenor02_" + version.Trim() + ".zip"] = zip.ToArray();
             server.Prefixes.Add("http://127.0.0.1:8765/soft/");
             server.Start();
             new Thread(() =>
@@ -134,7 +134,7 @@ namespace LanbeVo.Tests
         [Fact]
         public void Need_open_is_answered_with_can_open_and_the_version()
         {
-            Serve("1.0");
+            Serve("1.0\n");
             WriteOpener("need_open");
             Helpers.WaitFor(() => Opener().FirstOrDefault() == "can_open");
             Assert.Equal(new[] { "can_open", "1.0" }, Opener());
