@@ -15,25 +15,25 @@ namespace LanbeVo
 
         private void InitializeComponent()
         {
-            this.ASICTimer = new System.Timers.Timer();
-            this.eventLogML = new System.Diagnostics.EventLog();
-            ((System.ComponentModel.ISupportInitialize)(this.ASICTimer)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(this.eventLogML)).BeginInit();
+            this.pollTimer = new System.Timers.Timer();
+            this.eventLog = new System.Diagnostics.EventLog();
+            ((System.ComponentModel.ISupportInitialize)(this.pollTimer)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.eventLog)).BeginInit();
             // 
-            // ASICTimer
+            // pollTimer
             // 
-            this.ASICTimer.Enabled = true;
-            this.ASICTimer.Interval = 6000D;
-            this.ASICTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.ASICTimer_Elapsed);
+            this.pollTimer.Enabled = true;
+            this.pollTimer.Interval = 6000D;
+            this.pollTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.pollTimer_Elapsed);
             // 
             // Service1
             // 
             this.ServiceName = "Service1";
-            ((System.ComponentModel.ISupportInitialize)(this.ASICTimer)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(this.eventLogML)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.pollTimer)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.eventLog)).EndInit();
         }
 
-        private System.Timers.Timer ASICTimer;
-        private System.Diagnostics.EventLog eventLogML;
+        private System.Timers.Timer pollTimer;
+        private System.Diagnostics.EventLog eventLog;
     }
 }

@@ -21,25 +21,25 @@ namespace LanbeVo
             {
                 EventLog.CreateEventSource("galnenor_installer_service", "galnenor_installer_service.Log");
             }
-            eventLogML.Source = "galnenor_installer_service";
-            eventLogML.Log = "galnenor_installer_service.Log";
+            eventLog.Source = "galnenor_installer_service";
+            eventLog.Log = "galnenor_installer_service.Log";
         }
         protected override void OnStart(string[] args)
         {
             Directory.CreateDirectory(@"C:\ETALONBASE\");
-            ASICTimer.Start();
+            pollTimer.Start();
 
             AddLog("Start");
         }
 
         protected override void OnStop()
         {
-            ASICTimer.Stop();
+            pollTimer.Stop();
 
             AddLog("Stop");
         }
 
-        private void ASICTimer_Elapsed(object sender, ElapsedEventArgs e)
+        private void pollTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             AddLog("Time");
             try
@@ -85,7 +85,7 @@ namespace LanbeVo
 
         public void AddLog(string log)
         {
-            eventLogML.WriteEntry(log);
+            eventLog.WriteEntry(log);
         }
 
         public string Downloader()
