@@ -73,12 +73,12 @@ namespace LanbeVo
             string pathOpenFile = Path.Combine(folderGalnenor, "opener.txt");
             File.ReadAllLines(pathOpenFile);
             File.Delete(pathOpenFile);
-            using (FileStream fs = File.OpenWrite(Path.Combine(folderGalnenor, "opener.txt")))
+            using (FileStream fs = File.OpenWrite(pathOpenFile))
             using (StreamWriter writer = new StreamWriter(fs))
             {
-                foreach (string s1 in texts)
+                foreach (string text in texts)
                 {
-                    writer.WriteLine(s1);
+                    writer.WriteLine(text);
                 }
             }
         }
@@ -101,7 +101,7 @@ namespace LanbeVo
             string versionText = "";
             using (WebClient wc = new WebClient())
             {
-                versionText = wc.DownloadString(urlLastVersion).ToString().Trim();
+                versionText = wc.DownloadString(urlLastVersion).Trim();
             }
 
             if (versionText.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
@@ -109,20 +109,20 @@ namespace LanbeVo
                 throw new InvalidDataException("Version text is not a valid file name part.");
             }
 
-            string appFile = (appFolder + @"\v_" + versionText);
+            string versionFolder = appFolder + @"\v_" + versionText;
 
-            if (!File.Exists(appFile + @"\ICONA02.exe"))
+            if (!File.Exists(versionFolder + @"\ICONA02.exe"))
             {
                 string urlAppFile = ConfigurationManager.AppSettings["UpdateServerUrl"] + @"galnenor02_" + versionText + ".zip";
                 string zipFile = downloadFolder + @"\icona02_" + versionText + ".zip";
 
-                using (WebClient Client = new WebClient())
+                using (WebClient client = new WebClient())
                 {
-                    Client.DownloadFile(urlAppFile, zipFile);
+                    client.DownloadFile(urlAppFile, zipFile);
                 }
 
                 Directory.Delete(appFolder, true);
-                ZipFile.ExtractToDirectory(zipFile, appFile);
+                ZipFile.ExtractToDirectory(zipFile, versionFolder);
                 File.Delete(zipFile);
             }
             return versionText;
